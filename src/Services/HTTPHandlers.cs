@@ -328,7 +328,7 @@ public class HTTPHandlers
 
         Project? project = null;
         if (lookupById)
-            project = VCCDatabase.Instance.ProjectsCollection.FindById(projectId);
+            project = VCCDatabase.Instance.ProjectsCollection.FindById(new ObjectId(projectId));
         if (lookupByPath)
             project = VCCDatabase.Instance.ProjectsCollection.FindOne(p => p.Path == projectPath);
 
@@ -413,7 +413,7 @@ public class HTTPHandlers
             {
                 // Get build
                 dbEditor = VCCDatabase.Instance.UnityVersionCollection.FindOne(v =>
-                    v.Version == preferredEditor);
+                    v.Path == preferredEditor);
                 if (dbEditor == null)
                 {
                     return new ApiError
