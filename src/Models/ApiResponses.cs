@@ -1,8 +1,12 @@
+using System.Text.Json.Serialization;
+
 namespace VCCApp.Models;
 
 /// <summary>
 /// What every HTTP handler returns; ApiServer serializes it as the response body.
 /// </summary>
+[JsonDerivedType(typeof(ApiResult))]
+[JsonDerivedType(typeof(ApiError))]
 public interface IApiResponse
 {
     bool success { get; set; }

@@ -29,7 +29,8 @@ public static class UnityEditorList
     public static void RefreshEditorList()
     {
         var collection = VCCDatabase.Instance.UnityVersionCollection;
-        collection.DeleteMany(v => v.LoadedFromHub && !File.Exists(v.Path));
+        foreach (var gone in collection.Find(v => v.LoadedFromHub).Where(v => !File.Exists(v.Path)).ToList())
+            collection.Delete(gone.Id);
         if (!HubIsInstalled()) return;
 
         var output = RunForOutput(Settings.Load().pathToUnityHub, "-- --headless editors --installed", 30000);
@@ -37,9 +38,9 @@ public static class UnityEditorList
         {
             var parts = line.Split(", installed at", 2, StringSplitOptions.TrimEntries);
             if (parts.Length != 2 || !VersionPattern.IsMatch(parts[0]) || !File.Exists(parts[1])) continue;
-            var version = VersionPattern.Match(parts[0]).Value;
-            if (!collection.Exists(v => v.Path == parts[1]))
-                collection.Insert(new UnityVersion(parts[1], version, true));
+            var (version, path) = (VersionPattern.Match(parts[0]).Value, parts[1]);
+            if (!collection.Exists(v => v.Path == path))
+                collection.Insert(new UnityVersion(path, version, true));
         }
     }
 
