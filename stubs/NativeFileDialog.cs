@@ -39,7 +39,7 @@ public static class Dialog
             return process.ExitCode switch
             {
                 0 => new DialogResult { Path = output },
-                1 => new DialogResult(),
+                1 when !error.Contains("cannot open display") => new DialogResult(),
                 _ => new DialogResult { ErrorMessage = error.Length > 0 ? error : "zenity exited with " + process.ExitCode }
             };
         }

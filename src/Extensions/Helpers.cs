@@ -30,13 +30,19 @@ public static class Helpers
         };
     }
 
+    private static readonly HashSet<int> HandedOutPorts = new();
+
     /// <summary>
-    /// The given port when nothing listens on it, else the next free one above it.
+    /// The given port when nothing listens on it and it was not handed out before, else the next free one above it.
     /// </summary>
     public static int GetAvailableTcpPort(this int port)
     {
         var used = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Select(e => e.Port).ToHashSet();
-        while (used.Contains(port)) port++;
+        lock (HandedOutPorts)
+        {
+            while (used.Contains(port) || HandedOutPorts.Contains(port)) port++;
+            HandedOutPorts.Add(port);
+        }
         return port;
     }
 
