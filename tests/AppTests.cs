@@ -192,3 +192,235 @@ public class ProjectTests
             Directory.CreateDirectory(Path.Combine(to, Path.GetRelativePath(from, dir)));
     }
 }
+
+public class PackageTests
+{
+    /// <summary>Serves a repository listing and its package zips from this machine, recording each request's X-Key header.</summary>
+    private sealed class RepoServer : IDisposable
+    {
+        public readonly string Url;
+        public readonly List<string> Keys = new();
+        private readonly HttpListener _listener = new();
+        private readonly Dictionary<string, byte[]> _files = new();
+
+        public RepoServer()
+        {
+            var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            Url = $"http://localhost:{((IPEndPoint)port.LocalEndpoint).Port}/";
+            port.Stop();
+            var packages = new Dictionary<string, object>
+            {
+                ["com.test.base"] = Package("com.test.base", new()),
+                ["com.test.addon"] = Package("com.test.addon", new() { ["com.test.base"] = "1.0.0" }),
+                ["com.test.legacy"] = Package("com.test.legacy", new(), new Dictionary<string, string> { ["Assets\\OldThing"] = "" }),
+            };
+            _files["index.json"] = JsonSerializer.SerializeToUtf8Bytes(new { name = "Test Repo", id = "com.test.repo", url = Url + "index.json", author = "tests", packages });
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    var context = await _listener.GetContextAsync();
+                    lock (Keys) Keys.Add(context.Request.Headers["X-Key"]);
+                    var name = context.Request.Url!.AbsolutePath.TrimStart('/');
+                    context.Response.StatusCode = _files.ContainsKey(name) ? 200 : 404;
+                    if (_files.TryGetValue(name, out var bytes)) context.Response.OutputStream.Write(bytes);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        private object Package(string name, Dictionary<string, string> dependencies, Dictionary<string, string> legacyFolders = null)
+        {
+            var manifest = new Dictionary<string, object>
+            {
+                ["name"] = name, ["displayName"] = name, ["version"] = "1.0.0", ["description"] = "test package",
+                ["url"] = $"{Url}{name}.zip", ["vpmDependencies"] = dependencies,
+            };
+            if (legacyFolders != null) manifest["legacyFolders"] = legacyFolders;
+            using var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))
+            {
+                using (var writer = new StreamWriter(archive.CreateEntry("package.json").Open())) writer.Write(JsonSerializer.Serialize(manifest));
+                using (var writer = new StreamWriter(archive.CreateEntry("Runtime/Code.cs").Open())) writer.Write("// " + name);
+            }
+            _files[name + ".zip"] = zip.ToArray();
+            return new { versions = new Dictionary<string, object> { ["1.0.0"] = manifest } };
+        }
+
+        public void Dispose() => _listener.Close();
+    }
+
+    private static List<string> Ids(JsonElement response) =>
+        (response.ValueKind == JsonValueKind.Object ? response.GetProperty("data") : response).EnumerateArray().Select(p => p.GetProperty("Id").GetString()).ToList();
+
+    [Fact]
+    public void ReposAndLocalPackagesAreAddedListedAndRemoved()
+    {
+        using var server = new RepoServer();
+        var data = Directory.CreateTempSubdirectory("vcc-test-").FullName;
+        Directory.CreateDirectory(Path.Combine(data, "Repos"));
+        File.WriteAllText(Path.Combine(data, "Repos", "official.json"),
+            "{\"name\":\"Official\",\"id\":\"official\",\"packages\":{\"com.test.official\":{\"versions\":{\"2.0.0\":{\"name\":\"com.test.official\",\"version\":\"2.0.0\"},\"2.1.0-beta.1\":{\"name\":\"com.test.official\",\"version\":\"2.1.0-beta.1\"}}}}}");
+        using var app = new RunningApp(data);
+        Assert.Equal(new[] { "com.test.official" }, Ids(app.Get("/packages/official")));
+        app.Post("/settings/showPreReleasePackages", new { showPreReleasePackages = true });
+        Assert.Equal(2, Ids(app.Get("/packages/official")).Count);
+        Assert.Empty(Ids(app.Get("/packages/curated")));
+
+        var index = server.Url + "index.json";
+        Assert.Equal("Test Repo", app.Get($"/packages/repos/info?url={index}&headers[]=X-Key:abc").GetProperty("data").GetProperty("name").GetString());
+        Assert.Equal("Failed to load repo", app.Get($"/packages/repos/info?url={server.Url}missing.json").GetProperty("error").GetString());
+        Assert.False(app.Get($"/packages/repos/exists?url={index}").GetProperty("data").GetBoolean());
+        Assert.True(app.Post("/packages/repos", new Dictionary<string, object> { ["url"] = index, ["headers"] = new Dictionary<string, string> { ["X-Key"] = "abc" } }).GetProperty("success").GetBoolean());
+        Assert.Equal("abc", server.Keys.Last());
+        Assert.Equal("Failed to add repo", app.Post("/packages/repos", new { url = index }).GetProperty("error").GetString());
+        Assert.True(app.Get($"/packages/repos/exists?url={index}").GetProperty("data").GetBoolean());
+        Assert.Equal("com.test.repo", app.Get("/packages/repos").GetProperty("data")[0].GetProperty("id").GetString());
+        Assert.Equal(3, Ids(app.Get("/packages/repos/packages?repo=com.test.repo")).Count);
+        Assert.True(app.Delete("/packages/repos", new { repoId = "com.test.repo" }).GetProperty("success").GetBoolean());
+        Assert.Empty(app.Get("/packages/repos").GetProperty("data").EnumerateArray());
+
+        var local = Path.Combine(data, "LocalPackage");
+        Directory.CreateDirectory(local);
+        File.WriteAllText(Path.Combine(local, "package.json"), "{\"name\":\"com.test.local\",\"version\":\"0.1.0\"}");
+        app.Post("/packages/user", new { packageFolder = local });
+        Assert.Equal(new[] { "com.test.local" }, Ids(app.Get("/packages/user")));
+        app.Delete("/packages/user", new { packageFolder = local });
+        Assert.Empty(Ids(app.Get("/packages/user")));
+    }
+
+    [Fact]
+    public void ProjectPackagesAreAddedWithTheirDependenciesAndRemoved()
+    {
+        using var server = new RepoServer();
+        using var app = new RunningApp();
+        app.Post("/packages/repos", new { url = server.Url + "index.json" });
+        var id = ProjectTests.CreateProject(app, "WithPackages");
+        var packages = Path.Combine(app.DataPath, "Projects", "WithPackages", "Packages");
+
+        var changes = app.Get($"/projects/packages/changes?projectId={id}&packageId=com.test.addon&packageVersion=1.0.0").GetProperty("data");
+        Assert.Equal("1.0.0", changes.GetProperty("com.test.base").GetString());
+        Assert.True(app.Post("/projects/packages", new { projectId = id, packageId = "com.test.addon", version = "1.0.0" }).GetProperty("success").GetBoolean());
+        Assert.True(File.Exists(Path.Combine(packages, "com.test.base", "Runtime", "Code.cs")));
+        Assert.Contains("com.test.addon", File.ReadAllText(Path.Combine(packages, "vpm-manifest.json")));
+        Assert.Equal(new[] { "com.test.addon", "com.test.base" }, Ids(app.Post("/projects/manifest", new { id }).GetProperty("data").GetProperty("dependencies")).Order());
+
+        Assert.True(app.Delete("/projects/packages", new { projectId = id, packageId = "com.test.addon" }).GetProperty("success").GetBoolean());
+        Assert.False(Directory.Exists(Path.Combine(packages, "com.test.addon")));
+        Assert.DoesNotContain("com.test.addon", File.ReadAllText(Path.Combine(packages, "vpm-manifest.json")));
+    }
+
+    [Fact]
+    public void LegacyMigrationReplacesLegacyFoldersWithThePackage()
+    {
+        using var server = new RepoServer();
+        using var app = new RunningApp();
+        app.Post("/packages/repos", new { url = server.Url + "index.json" });
+        var id = ProjectTests.CreateProject(app, "Legacy");
+        var project = Path.Combine(app.DataPath, "Projects", "Legacy");
+        Directory.CreateDirectory(Path.Combine(project, "Assets", "OldThing"));
+        app.Post("/projects/migration/legacy", new { id, inPlace = true });
+        Assert.Equal("complete", app.WaitForMessage("migrateProject").GetProperty("data").GetProperty("status").GetString());
+        Assert.False(Directory.Exists(Path.Combine(project, "Assets", "OldThing")));
+        Assert.True(File.Exists(Path.Combine(project, "Packages", "com.test.legacy", "package.json")));
+    }
+}
+
+public class UnityTests
+{
+    [Fact]
+    public void UnityIsInstalledThroughTheHubAndItsEditorsAreManaged()
+    {
+        using var app = new RunningApp();
+        Assert.False(app.Get("/info/unityHubExists").GetProperty("data").GetBoolean());
+        app.Post("/settings/pathToUnityHub", new { pathToUnityHub = Path.Combine(RunningApp.Stubs, "unity-hub") });
+        Assert.True(app.Get("/info/unityHubExists").GetProperty("data").GetBoolean());
+
+        var cancelled = Task.Run(() => app.Post("/commands/installUnity", new { version = "2019.4.31f1" }));
+        app.WaitForMessage("unityInstallStatus", d => d.GetProperty("data").GetProperty("status").GetString() == "downloading" && d.GetProperty("data").GetProperty("progress").GetDouble() > 0);
+        app.Post("/commands/cancelUnityInstall", new { });
+        Assert.False(cancelled.Result.GetProperty("success").GetBoolean());
+        app.Post("/commands/installUnity", new { version = "2022.3.22f1" });
+        app.WaitForMessage("unityInstallStatus", d => d.GetProperty("data").GetProperty("status").GetString() == "success", 60);
+        Assert.False(Directory.Exists(Path.Combine(app.EditorsPath, "2019.4.31f1", "Editor")));
+
+        var editors = app.Get("/unityEditors").GetProperty("data").EnumerateArray().ToList();
+        var editor = Assert.Single(editors);
+        var path = editor.GetProperty("Path").GetString();
+        Assert.True(app.Get("/unityEditors/hasRecommendedEditor").GetProperty("data").GetBoolean());
+        Assert.True(app.Get("/unityEditors/hasSupportedEditor").GetProperty("data").GetBoolean());
+        Assert.Equal("2022.3.22f1", app.Get($"/unityEditors/version?path={path}").GetProperty("data").GetString());
+        Assert.False(app.Get($"/unityEditors/version?path={RunningApp.Stubs}/unity-hub").GetProperty("success").GetBoolean());
+        Assert.Equal("Editor Already Added", app.Post("/unityEditors", new { path, unityVersion = "2022.3.22f1" }).GetProperty("error").GetString());
+        app.Post("/unityEditors/preferred", new { path, majorVersion = "2022" });
+        Assert.Contains(path, app.Get("/settings").GetProperty("data").GetProperty("preferredUnityEditors").ToString());
+        Assert.True(app.Delete("/unityEditors", new { id = editor.GetProperty("Id").GetString() }).GetProperty("success").GetBoolean());
+        app.Post("/unityEditors/refresh", new { });
+        Assert.Single(app.Get("/unityEditors").GetProperty("data").EnumerateArray());
+    }
+
+    [Fact]
+    public void ProjectsOpenInTheEditorAndMigrateTo2022()
+    {
+        using var app = new RunningApp();
+        app.Post("/settings/pathToUnityHub", new { pathToUnityHub = Path.Combine(RunningApp.Stubs, "unity-hub") });
+        app.Post("/commands/installUnity", new { version = "2022.3.22f1" });
+        app.WaitForMessage("unityInstallStatus", d => d.GetProperty("data").GetProperty("status").GetString() == "success", 60);
+        var id = ProjectTests.CreateProject(app, "Opened");
+        var path = Path.Combine(app.DataPath, "Projects", "Opened");
+
+        Assert.True(app.Post("/commands/openUnityProject", new { id, unityVersion = "2022.3.22f1" }).GetProperty("success").GetBoolean());
+        app.WaitForMessage("projectConnected");
+        Assert.Contains(path, app.Get("/projects/open").GetProperty("data").ToString());
+        Assert.True(app.Post("/commands/bringProjectToFront", new { path }).GetProperty("success").GetBoolean());
+
+        Assert.Equal("No migration running", app.Post("/projects/migration/2019to2022/cancel", new { }).GetProperty("error").GetString());
+        File.WriteAllText(Path.Combine(path, "ProjectSettings", "ProjectVersion.txt"), "m_EditorVersion: 2019.4.31f1\n");
+        app.Post("/projects/migration/2019to2022", new { id, inPlace = false, version = "2022.3.22f1" });
+        var done = app.WaitForMessage("migrateProject", d => d.GetProperty("data").GetProperty("status").GetString() != "migrating", 60).GetProperty("data");
+        Assert.Equal("complete", done.GetProperty("status").GetString());
+        Assert.Contains("2022.3.22f1", File.ReadAllText(Path.Combine(done.GetProperty("migratedPath").GetString(), "ProjectSettings", "ProjectVersion.txt")));
+        var process = app.Get("/processes").GetProperty("data")[0].GetString();
+        Assert.True(app.Post("/processes/close", new { id = process }).GetProperty("success").GetBoolean());
+    }
+}
+
+public class UpdateTests
+{
+    [Fact]
+    public void AnUpdateIsOfferedDownloadedAndStartedAndTheAppCloses()
+    {
+        var log = Path.Combine(Directory.CreateTempSubdirectory("vcc-test-").FullName, "installer.log");
+        var env = new Dictionary<string, string> { ["UPDATE_SERVER_PORT"] = "5491", ["UPDATE_INSTALLER_LOG"] = log };
+        using var server = RunningApp.StartStub("update-server", env, "99.0.0");
+        try
+        {
+            using var app = new RunningApp(null, new() { ["VCC_UPDATE_FEED"] = "http://localhost:5491/latest.json" });
+            Assert.True(app.WaitForMessage("updateAvailable").GetProperty("UpdateAvailable").GetBoolean());
+            Assert.True(app.Get("/info/updateInfo").GetProperty("data").GetProperty("UpdateAvailable").GetBoolean());
+            app.Post("/commands/update", new { });
+            app.WaitForMessage("updateProgress", d => d.GetInt32() == 100);
+            Assert.True(app.WaitForMessage("updateStatus").GetProperty("success").GetBoolean());
+            Assert.True(app.Process.WaitForExit(15000));
+            RunningApp.WaitUntil(() => File.Exists(log) ? "ok" : null);
+        }
+        finally { server.Kill(); }
+    }
+
+    [Fact]
+    public void NoUpdateWhenTheFeedOffersTheInstalledVersion()
+    {
+        var env = new Dictionary<string, string> { ["UPDATE_SERVER_PORT"] = "5492" };
+        using var server = RunningApp.StartStub("update-server", env, "2.3.0");
+        try
+        {
+            using var app = new RunningApp(null, new() { ["VCC_UPDATE_FEED"] = "http://localhost:5492/latest.json" });
+            Assert.False(app.Get("/info/updateInfo").GetProperty("data").GetProperty("UpdateAvailable").GetBoolean());
+            Assert.Equal("Creator Companion is up to date", app.Post("/commands/update", new { }).GetProperty("data").GetString());
+        }
+        finally { server.Kill(); }
+    }
+}
