@@ -69,6 +69,7 @@ public class PhotinoWindow
     public PhotinoWindow Load(string url)
     {
         Console.WriteLine($"[window stand-in] {Title}: showing {url}");
+        VRC.PackageManagement.VRCLibLogger.LogInfo($"Window shows {url}");
         return this;
     }
 
