@@ -51,9 +51,14 @@ public sealed class RunningApp : IDisposable
         var port = WaitUntil(() => Regex.Match(Log(), @"Advertising VCC Api as \S+ on port (\d+)") is { Success: true } m ? m.Groups[1].Value : null);
         ApiPort = int.Parse(port);
         WaitUntil(() => Out().Contains("[window stand-in]") ? "ok" : null);
-        _socket = new ClientWebSocket();
-        _socket.Options.SetRequestHeader("Origin", "http://localhost");
-        WaitUntil(() => { try { _socket.ConnectAsync(new Uri($"ws://localhost:{ApiPort}/"), default).Wait(); return "ok"; } catch (Exception e) { lock (Output) Output.AppendLine("ws: " + e); _socket = new ClientWebSocket(); _socket.Options.SetRequestHeader("Origin", "http://localhost"); return null; } });
+        WaitUntil(() =>
+        {
+            // A socket whose connect failed cannot be reused, so each attempt takes a new one.
+            _socket = new ClientWebSocket();
+            _socket.Options.SetRequestHeader("Origin", "http://localhost");
+            try { _socket.ConnectAsync(new Uri($"ws://localhost:{ApiPort}/"), default).Wait(); return "ok"; }
+            catch (Exception e) { lock (Output) Output.AppendLine("ws: " + e); return null; }
+        });
         _ = Task.Run(ReceiveLoop);
     }
 
