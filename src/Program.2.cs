@@ -209,15 +209,22 @@ public class Program
         Task.Run(UpdateChecker.CheckForUpdates);
         Server.OnFrontendConnected += (_, _) =>
         {
-            // Only the URL given on launch is handled, and only once, since it is cleared after
-            // use.
-            if (customSchemeUrl == null)
+            // Only the URL given on launch is handled, and only once, since it is cleared before
+            // it is handled.
+            var url = Interlocked.Exchange(ref customSchemeUrl, null);
+            if (url == null)
                 return;
 
             Task.Run(async () =>
             {
-                await VCCSchemeHandlers.HandleCustomUrl(new Uri(customSchemeUrl));
-                customSchemeUrl = null;
+                try
+                {
+                    await VCCSchemeHandlers.HandleCustomUrl(new Uri(url));
+                }
+                catch (Exception e)
+                {
+                    VRCLibLogger.LogError($"Failed to handle {url}: {e.Message}");
+                }
             });
         };
 

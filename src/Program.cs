@@ -154,15 +154,15 @@ namespace VCCApp
                 };
 
                 // The {{LOG_LOCATION}} placeholder becomes the log path and {{ERROR}} becomes the
-                // full log text read below.
+                // full log text read below, both HTML-encoded since the log holds outside text.
                 var html = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebApp", "Dist", "crash.html"));
-                html = html.Replace("{{LOG_LOCATION}}", VRCLibLogger.LogPath);
+                html = html.Replace("{{LOG_LOCATION}}", WebUtility.HtmlEncode(VRCLibLogger.LogPath));
                 // FileShare.ReadWrite lets the log be read while the Serilog file sink, opened
                 // with shared: true, may still hold it open.
                 using (var fs = File.Open(VRCLibLogger.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     var text = new StreamReader(fs).ReadToEnd();
-                    html = html.Replace("{{ERROR}}", text);
+                    html = html.Replace("{{ERROR}}", WebUtility.HtmlEncode(text));
                     window.LoadRawString(html);
 
                     // Blocks until the user closes the crash window, after which Main returns.
@@ -379,12 +379,20 @@ namespace VCCApp
             // It is cleared after handling, so a later reconnection does not open it again.
             Server.OnFrontendConnected += (_, _) =>
             {
-                if (customSchemeUrl == null) return;
+                // Cleared before it is handled, so a reconnecting frontend does not handle it twice.
+                var url = Interlocked.Exchange(ref customSchemeUrl, null);
+                if (url == null) return;
 
                 _ = Task.Run(async () =>
                 {
-                    await VCCSchemeHandlers.HandleCustomUrl(new Uri(customSchemeUrl));
-                    customSchemeUrl = null;
+                    try
+                    {
+                        await VCCSchemeHandlers.HandleCustomUrl(new Uri(url));
+                    }
+                    catch (Exception e)
+                    {
+                        VRCLibLogger.LogError($"Failed to handle {url}: {e.Message}");
+                    }
                 });
             };
 

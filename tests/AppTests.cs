@@ -14,11 +14,30 @@ public class StartAndSettingsTests
         app.WaitForMessage("welcome");
         app.WaitForMessage("log");
         var staticUrl = RunningApp.WaitUntil(() => System.Text.RegularExpressions.Regex.Match(app.Out(), @"showing (http://localhost:\d+/)project").Groups[1].Value is { Length: > 0 } u ? u : null);
-        using var plain = new HttpClient();
+        using var plain = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        var outside = Path.Combine(app.DataPath, "outside.json");
+        File.WriteAllText(outside, "{}");
+        Assert.Equal(HttpStatusCode.NotFound, plain.GetAsync(staticUrl + outside).Result.StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, plain.GetAsync(staticUrl + "missing.js").Result.StatusCode);
         Assert.Contains("WebSocket", plain.GetStringAsync(staticUrl + "project").Result);
         Assert.Equal(HttpStatusCode.InternalServerError, plain.GetAsync(app.Api("/settings")).Result.StatusCode);
         Assert.Equal("linux", app.Get("/info/platform").GetProperty("data").GetProperty("platform").GetString());
         Assert.Contains("Advertising VCC Api", app.Get("/logs").GetProperty("data").GetString());
+
+        // A message longer than one read; then messages large enough that their sends finish on
+        // other threads, and a settings change sent from another thread meanwhile.
+        var longText = new string('x', 6000);
+        app.Send($"{{\"messageType\":\"log\",\"data\":\"{longText}\"}}");
+        app.WaitForMessage("log", d => d.GetString()!.Contains(longText));
+        for (var i = 0; i < 5; i++)
+        {
+            app.Send($"{{\"messageType\":\"log\",\"data\":\"large {i}{new string('y', 8 << 20)}\"}}");
+            if (i == 2)
+                app.Post("/settings/pii", new { piiState = true });
+        }
+        app.WaitForMessage("settingsChanged", d => d.GetString()!.Contains("\"allowPii\": true"), 15);
+        for (var i = 0; i < 5; i++)
+            app.WaitForMessage("log", d => d.GetString()!.Contains($"large {i}y"), 15);
     }
 
     [Fact]
@@ -95,13 +114,18 @@ public class StartAndSettingsTests
     public void ACrashShowsTheCrashPageWithTheLog()
     {
         var data = Directory.CreateTempSubdirectory("vcc-test-").FullName;
+        // An earlier run logs a link that holds markup.
+        using (var earlier = new RunningApp(data))
+            earlier.Get("/packages/repos/info?url=http://localhost:1/%3Cb%3Ebold%3C/b%3E.json");
         // A file where the bundled template folder must go makes the start fail.
-        Directory.CreateDirectory(Path.Combine(data, "OfficialTemplates"));
+        Directory.Delete(Path.Combine(data, "OfficialTemplates", "Blank"), true);
         File.WriteAllText(Path.Combine(data, "OfficialTemplates", "Blank"), "");
         using var app = new RunningApp(data, null, false);
         RunningApp.WaitUntil(() => app.Out().Contains("</html>") ? "ok" : null);
         Assert.Contains("The log is at: " + Path.Combine(data, "Logs", "vcc.log"), app.Out());
         Assert.Contains("crashed:", app.Out());
+        Assert.Contains("&lt;b&gt;bold", app.Out());
+        Assert.DoesNotContain("<b>bold", app.Out());
         app.Process.Kill();
     }
 
@@ -372,6 +396,9 @@ public class UnityTests
         var id = ProjectTests.CreateProject(app, "Opened");
         var path = Path.Combine(app.DataPath, "Projects", "Opened");
 
+        // A version with no editor opens in the preferred editor of its major version.
+        app.Post("/unityEditors/preferred", new { path = app.Get("/unityEditors").GetProperty("data")[0].GetProperty("Path").GetString(), majorVersion = "2022" });
+        Assert.True(app.Post("/commands/openUnityProject", new { id, unityVersion = "2022.3.6f1" }).GetProperty("success").GetBoolean());
         Assert.True(app.Post("/commands/openUnityProject", new { id, unityVersion = "2022.3.22f1" }).GetProperty("success").GetBoolean());
         app.WaitForMessage("projectConnected");
         Assert.Contains(path, app.Get("/projects/open").GetProperty("data").ToString());

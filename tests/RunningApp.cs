@@ -82,6 +82,8 @@ public sealed class RunningApp : IDisposable
     private static JsonElement Read(HttpResponseMessage response) =>
         JsonDocument.Parse(response.Content.ReadAsStringAsync().Result).RootElement;
 
+    public void Send(string text) => _socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, default).Wait();
+
     /// <summary>The first recorded WebSocket message of this type that matches, waiting for it.</summary>
     public JsonElement WaitForMessage(string type, Func<JsonElement, bool> match = null, int seconds = 30)
     {

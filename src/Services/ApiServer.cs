@@ -30,10 +30,10 @@ public class ApiServer
     public static JsonSerializerOptions JsonOptions; // Should be initialized once in the constructor
     private List<WebSocket> ConnectedClients = new();
     /// <summary>
-    /// A writer lock around each send keeps two messages from being sent on one socket at the same
-    /// time.
+    /// A lock around each send keeps two messages from being sent on one socket at the same
+    /// time. A semaphore, since a send may resume on another thread than the one that took it.
     /// </summary>
-    private static ReaderWriterLock WSLock = new();
+    private static SemaphoreSlim WSLock = new(1, 1);
     private static int WS_LOCK_TIMEOUT = 10000;
     const int FORCE_CLOSE_TIMEOUT = 3000; // ms
     public Dictionary<WebSocket, string> connectedProjects = new();
@@ -63,21 +63,25 @@ public class ApiServer
         var sendBuffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(message)));
         try
         {
-            // A lock timeout throws, and is logged like any send failure; the finally block still
-            // calls ReleaseLock.
-            WSLock.AcquireWriterLock(WS_LOCK_TIMEOUT);
-            // Distribute the messages asynchronously to all frontend connections
-            foreach (var client in ConnectedClients.ToArray())
-                if (client.State == WebSocketState.Open)
-                    await client.SendAsync(sendBuffer, WebSocketMessageType.Text, true, _cancellationToken);
+            // A lock timeout throws, and is logged like any send failure. The lock is released
+            // before a failure is logged, since the log is itself sent here.
+            if (!await WSLock.WaitAsync(WS_LOCK_TIMEOUT))
+                throw new TimeoutException("Timed out waiting to send on the WebSocket");
+            try
+            {
+                // Distribute the messages asynchronously to all frontend connections
+                foreach (var client in ConnectedClients.ToArray())
+                    if (client.State == WebSocketState.Open)
+                        await client.SendAsync(sendBuffer, WebSocketMessageType.Text, true, _cancellationToken);
+            }
+            finally
+            {
+                WSLock.Release();
+            }
         }
         catch (Exception e)
         {
             VRCLibLogger.LogError(e.Message);
-        }
-        finally
-        {
-            WSLock.ReleaseLock();
         }
     }
 
@@ -92,16 +96,20 @@ public class ApiServer
         var sendBuffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(msgData));
         try
         {
-            WSLock.AcquireWriterLock(WS_LOCK_TIMEOUT);
-            await client.SendAsync(sendBuffer, WebSocketMessageType.Text, true, _cancellationToken);
+            if (!await WSLock.WaitAsync(WS_LOCK_TIMEOUT))
+                throw new TimeoutException("Timed out waiting to send on the WebSocket");
+            try
+            {
+                await client.SendAsync(sendBuffer, WebSocketMessageType.Text, true, _cancellationToken);
+            }
+            finally
+            {
+                WSLock.Release();
+            }
         }
         catch (Exception e)
         {
             VRCLibLogger.LogError(e.Message);
-        }
-        finally
-        {
-            WSLock.ReleaseLock();
         }
     }
 
@@ -161,18 +169,21 @@ public class ApiServer
             {
                 while (socket.State == WebSocketState.Open && !_cancellationToken.IsCancellationRequested)
                 {
-                    // Each read uses a single 4096-byte receive with no EndOfMessage check, so
-                    // longer messages are split across reads and fail to parse.
+                    // Reads of 4096 bytes are joined until the end of the message.
                     var receiveBuffer = new ArraySegment<byte>(new byte[4096]);
-                    var receiveResult = await socket.ReceiveAsync(receiveBuffer, _cancellationToken);
+                    var received = new MemoryStream();
+                    WebSocketReceiveResult receiveResult;
+                    do
+                    {
+                        receiveResult = await socket.ReceiveAsync(receiveBuffer, _cancellationToken);
+                        received.Write(receiveBuffer.Array!, 0, receiveResult.Count);
+                    } while (!receiveResult.EndOfMessage);
                     if (receiveResult.MessageType == WebSocketMessageType.Close)
                     {
                         await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", _cancellationToken);
                         break;
                     }
-                    // The buffer is zero-filled, so trimming NULs strips the unused tail after the
-                    // received bytes.
-                    var message = Encoding.UTF8.GetString(receiveBuffer).TrimEnd('\0');
+                    var message = Encoding.UTF8.GetString(received.GetBuffer(), 0, (int)received.Length);
                     var receivedMessage = JsonSerializer.Deserialize<WSMessage>(message);
                     if (receivedMessage.messageType == "projectConnected")
                     {
@@ -190,6 +201,11 @@ public class ApiServer
                                     {
                                         await staleSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", _cancellationToken);
                                         staleSocket.Dispose();
+                                    }
+                                    catch (Exception)
+                                    {
+                                        // A socket that dropped without a clean close cannot be
+                                        // closed again; the new connection goes on.
                                     }
                                     finally
                                     {
@@ -284,10 +300,11 @@ public class ApiServer
             context.Response.Close();
             return;
         }
-        Uri origin = new(context.Request.Headers.Get("Origin") ?? "");
+        // An Origin that is not an absolute URI, such as "null", is treated like a foreign one.
+        Uri.TryCreate(context.Request.Headers.Get("Origin"), UriKind.Absolute, out var origin);
 
         // We're going to be very permissive here, because we're only running locally and we don't want to break anything
-        if (origin.Host == "localhost")
+        if (origin?.Host == "localhost")
         {
             // The caller's own scheme and authority are echoed back, which allows any localhost
             // port.
@@ -344,7 +361,7 @@ public class ApiServer
                         result.success = false;
                 }, _cancellationToken).WaitAsync(timeoutTokenSource.Token);
             }
-            catch (TaskCanceledException)  // Internal timeout
+            catch (TaskCanceledException) when (timeoutTokenSource.IsCancellationRequested)  // Internal timeout
             {
                 // Return 408 Request Timeout
                 VRCLibLogger.LogError($"Request timed out after {timeoutFormatted} seconds");
@@ -356,7 +373,7 @@ public class ApiServer
                     data = $"Request timed out after {timeoutFormatted} seconds"
                 };
             }
-            catch (OperationCanceledException)  // External timeout
+            catch (OperationCanceledException) when (_cancellationToken.IsCancellationRequested || timeoutTokenSource.IsCancellationRequested)  // External timeout
             {
                 // Return 400 Bad Request
                 context.Response.StatusCode = (int)HttpStatusCode.BadRequest;
@@ -411,11 +428,11 @@ public class ApiServer
         foreach (var socket in ConnectedClients.ToArray())
             try
             {
-                // Waits up to 3 s per socket. The token is cancelled only further down, so the
-                // Abort path runs only if it was cancelled earlier.
-                socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "VCC is shutting down", _cancellationToken).Wait(FORCE_CLOSE_TIMEOUT, _cancellationToken);
+                // Waits up to 3 s per socket; a close that times out or fails is aborted.
+                if (!socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "VCC is shutting down", _cancellationToken).Wait(FORCE_CLOSE_TIMEOUT, _cancellationToken))
+                    socket.Abort();
             }
-            catch (OperationCanceledException)
+            catch (Exception)
             {
                 socket.Abort();
             }

@@ -211,6 +211,9 @@ public class HTTPHandlers
             }
         }
 
+        // Skips numbers still taken after an earlier backup was deleted.
+        while (File.Exists(Path.Combine(settingsFolder, $"settings-old-{backupIndex}.json")))
+            backupIndex++;
         var backupPath = Path.Combine(settingsFolder, $"settings-old-{backupIndex}.json");
         File.WriteAllText(backupPath, settingsContent);
         VRCLibLogger.LogInfo("Settings file has been backed up to " + backupPath);
@@ -1428,7 +1431,12 @@ public class HTTPHandlers
                 { success = false, error = "No URL provided", data = "You need to provide a URL to check if the repo is already added" });
         }
         
-        return Task.FromResult((IApiResponse)new ApiResult { success = true, data = Repos.UserRepoExists(new Uri(url)) });
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var repoUri))
+        {
+            return Task.FromResult((IApiResponse)new ApiError { success = false, error = "Bad URL provided", data = "The provided URL is not valid: " + url });
+        }
+
+        return Task.FromResult((IApiResponse)new ApiResult { success = true, data = Repos.UserRepoExists(repoUri) });
     }
 
     [ApiHandler(ApiHandler.HttpMethod.DELETE, "/packages/repos")]
@@ -2020,7 +2028,10 @@ public class HTTPHandlers
     static async Task<IApiResponse> HandleCloseSpawnedProcess(HttpListenerRequest request)
     {
         var body = await JsonSerializer.DeserializeAsync<CloseSpawnedProcessRequest>(request.InputStream);
-        if (!Instances.SpawnedProcesses.ContainsKey(body!.id))
+        System.Diagnostics.Process? process;
+        lock (Instances.SpawnedProcesses)
+            Instances.SpawnedProcesses.TryGetValue(body!.id, out process);
+        if (process == null)
         {
             return new ApiError
             {
@@ -2030,7 +2041,6 @@ public class HTTPHandlers
             };
         }
 
-        var process = Instances.SpawnedProcesses[body.id];
         try
         {
             process.Kill(true);

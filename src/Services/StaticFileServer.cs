@@ -78,6 +78,14 @@ namespace VCCApp.Services
                         continue;
                     }
 
+                    if (targetFile == null)
+                    {
+                        context.Response.StatusCode = 404;
+                        await context.Response.OutputStream.FlushAsync(Token);
+                        context.Response.Close();
+                        continue;
+                    }
+
                     context.Response.ContentType = MimeMapping[extension];
                     context.Response.StatusCode = 200;
                     context.Response.ContentLength64 = targetFile.Length;
@@ -94,9 +102,15 @@ namespace VCCApp.Services
             }
         }
 
+        /// <summary>
+        /// Null when the path leaves the web assets folder or names no file.
+        /// </summary>
         private static FileStream GetRequestedWebAppFile(String path)
         {
-            return File.OpenRead(path);
+            var fullPath = Path.GetFullPath(path);
+            if (!fullPath.StartsWith(Path.GetFullPath(WebAssetsRoot) + Path.DirectorySeparatorChar) || !File.Exists(fullPath))
+                return null;
+            return File.OpenRead(fullPath);
         }
 
         public static void Close()
