@@ -108,7 +108,7 @@ namespace VCCApp.Services
         private static FileStream GetRequestedWebAppFile(String path)
         {
             var fullPath = Path.GetFullPath(path);
-            if (!fullPath.StartsWith(Path.GetFullPath(WebAssetsRoot) + Path.DirectorySeparatorChar) || !File.Exists(fullPath))
+            if (!fullPath.StartsWith(WebAssetsRoot + Path.DirectorySeparatorChar) || !File.Exists(fullPath))
                 return null;
             return File.OpenRead(fullPath);
         }
