@@ -52,7 +52,7 @@ namespace VCCApp
         /// Default port for the static web app server. RunVCC replaces it with the value
         /// GetAvailableTcpPort returns, and WebAppStaticURL is built from that final value.
         /// </summary>
-        internal static int WebApiPort = 5476;
+        internal static int WebAppStaticPort = 5476;
 
         /// <summary>
         /// Kept apart from ApiServerPort, which can move to another port when this one is taken. An
@@ -182,9 +182,9 @@ namespace VCCApp
 
             // Ports are chosen before the URLs are built, so the static server, the API server and
             // the mDNS advertisement all use the same final values.
-            WebApiPort = WebApiPort.GetAvailableTcpPort();
+            WebAppStaticPort = WebAppStaticPort.GetAvailableTcpPort();
             ApiServerPort = ApiServerPort.GetAvailableTcpPort();
-            WebAppStaticURL = $"http://localhost:{WebApiPort}/";
+            WebAppStaticURL = $"http://localhost:{WebAppStaticPort}/";
             ApiServerURL = $"http://localhost:{ApiServerPort}/";
 
             _devMode = false;
