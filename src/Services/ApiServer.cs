@@ -263,7 +263,7 @@ public class ApiServer
         }
         catch (Exception)
         {
-            context.Response.StatusCode = 500;
+            context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
             context.Response.Close();
         }
     }
@@ -295,7 +295,7 @@ public class ApiServer
         // Origin is required, so tools that send no Origin header get a 500.
         if (context.Request.Url == null || context.Request.Headers.Get("Origin") == null)
         {
-            context.Response.StatusCode = 500;
+            context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
             await context.Response.OutputStream.FlushAsync(_cancellationToken);
             context.Response.Close();
             return;
@@ -324,7 +324,7 @@ public class ApiServer
         // Preflight requests end here and never reach a handler.
         if (context.Request.HttpMethod == "OPTIONS")
         {
-            context.Response.StatusCode = 200;
+            context.Response.StatusCode = (int)HttpStatusCode.OK;
             await context.Response.OutputStream.FlushAsync(_cancellationToken);
             context.Response.Close();
             return;
@@ -333,7 +333,7 @@ public class ApiServer
         // Process the request and generate a response
         if (!context.Request.Url.AbsolutePath.StartsWith("/api/"))
         {
-            context.Response.StatusCode = 400;
+            context.Response.StatusCode = (int)HttpStatusCode.BadRequest;
             await context.Response.OutputStream.FlushAsync(_cancellationToken);
             context.Response.Close();
             return;
