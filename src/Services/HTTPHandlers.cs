@@ -311,7 +311,7 @@ public class HTTPHandlers
             foreach (var project in projects)
                 project.CheckInstalledUnityVersion(unityVersions);
 
-        return Task.FromResult((IApiResponse)new ApiResult { success = true, data = projects.ToList() });
+        return Task.FromResult((IApiResponse)new ApiResult { success = true, data = projects });
     }
 
     [ApiHandler("/projects/project")]
@@ -865,16 +865,11 @@ public class HTTPHandlers
 
         for (int i = 0; i < templatePaths.Count; ++i)
         {
-            var templatePath = templatePaths[i];
-            var manifest = manifests[i];
-
-            var templateResponse = new TemplateResponseObject
+            templateResponseObjects.Add(new TemplateResponseObject
             {
-                manifest = manifest,
-                path = templatePath
-            };
-
-            templateResponseObjects.Add(templateResponse);
+                manifest = manifests[i],
+                path = templatePaths[i]
+            });
         }
 
         return Task.FromResult((IApiResponse)new ApiResult { success = true, data = templateResponseObjects });
@@ -2028,7 +2023,7 @@ public class HTTPHandlers
     static async Task<IApiResponse> HandleCloseSpawnedProcess(HttpListenerRequest request)
     {
         var body = await JsonSerializer.DeserializeAsync<CloseSpawnedProcessRequest>(request.InputStream);
-        System.Diagnostics.Process? process;
+        Process? process;
         lock (Instances.SpawnedProcesses)
             Instances.SpawnedProcesses.TryGetValue(body!.id, out process);
         if (process == null)

@@ -62,13 +62,11 @@ namespace VCCApp.Services
                 }
             }
 
-            var addPackageRepoRequest = new AddPackageRepoRequest()
+            return new AddPackageRepoRequest()
             {
                 url = request.Parameters["url"],
                 headers = headers,
             };
-            
-            return addPackageRepoRequest;
         }
         
         public static async Task<IApiResponse> HandleCustomUrl(Uri url)
