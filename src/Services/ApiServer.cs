@@ -61,28 +61,13 @@ public class ApiServer
     public async Task SendWSMessage(WSMessage message)
     {
         var sendBuffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(message)));
-        try
+        await SendLocked(async () =>
         {
-            // A lock timeout throws, and is logged like any send failure. The lock is released
-            // before a failure is logged, since the log is itself sent here.
-            if (!await WSLock.WaitAsync(WS_LOCK_TIMEOUT))
-                throw new TimeoutException("Timed out waiting to send on the WebSocket");
-            try
-            {
-                // Distribute the messages asynchronously to all frontend connections
-                foreach (var client in ConnectedClients.ToArray())
-                    if (client.State == WebSocketState.Open)
-                        await client.SendAsync(sendBuffer, WebSocketMessageType.Text, true, _cancellationToken);
-            }
-            finally
-            {
-                WSLock.Release();
-            }
-        }
-        catch (Exception e)
-        {
-            VRCLibLogger.LogError(e.Message);
-        }
+            // Distribute the messages asynchronously to all frontend connections
+            foreach (var client in ConnectedClients.ToArray())
+                if (client.State == WebSocketState.Open)
+                    await client.SendAsync(sendBuffer, WebSocketMessageType.Text, true, _cancellationToken);
+        });
     }
 
     public async Task SendWSMessage(WebSocket client, object message)
@@ -94,13 +79,22 @@ public class ApiServer
         else
             msgData = JsonSerializer.Serialize(message);
         var sendBuffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(msgData));
+        await SendLocked(() => client.SendAsync(sendBuffer, WebSocketMessageType.Text, true, _cancellationToken));
+    }
+
+    /// <summary>
+    /// Runs a send under WSLock. A lock timeout throws, and is logged like any send failure. The
+    /// lock is released before a failure is logged, since the log is itself sent here.
+    /// </summary>
+    private async Task SendLocked(Func<Task> send)
+    {
         try
         {
             if (!await WSLock.WaitAsync(WS_LOCK_TIMEOUT))
                 throw new TimeoutException("Timed out waiting to send on the WebSocket");
             try
             {
-                await client.SendAsync(sendBuffer, WebSocketMessageType.Text, true, _cancellationToken);
+                await send();
             }
             finally
             {
